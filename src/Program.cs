@@ -1,0 +1,150 @@
+using System;
+using System.Threading;
+using subscribe.Utility;
+using Newtonsoft.Json;
+using subscribe.Models;
+using System.Text;
+using uPLibrary.Networking.M2Mqtt;
+using uPLibrary.Networking.M2Mqtt.Messages;
+
+namespace subscribe
+{
+    class Program
+    {
+        static Settings settingsObj = new Settings();
+        static MqttClient client = new MqttClient(settingsObj.GetSettings().host.ToString());
+                                               
+        static void Main(string[] args)
+        {             
+            client.MqttMsgPublishReceived += client_MqttMsgPublishReceived;
+            client.ConnectionClosed += client_MqttConnectionClosed;
+            client.MqttMsgSubscribed += client_MqttSubscribed;
+            
+            MQTTConnect(settingsObj.GetSettings().username.ToString(), settingsObj.GetSettings().password.ToString());
+        }
+
+        private static void SendStatusDevice()
+        {
+            Message msg = new Message();
+            msg.from = settingsObj.GetSettings().deviceName.ToString();
+            msg.to = "server";
+            msg.command = "client status";
+
+            byte[] Inputbuffer = Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(msg));
+
+            int statusReportInterval = 5000;            
+            if (!string.IsNullOrEmpty(settingsObj.GetSettings().statusReportInterval.ToString()))
+            {
+                statusReportInterval = Convert.ToInt16(settingsObj.GetSettings().statusReportInterval.ToString());
+            }
+            
+            while(client.IsConnected)
+            {
+                client.Publish(settingsObj.GetSettings().topic.ToString(), Inputbuffer);
+                Thread.Sleep(statusReportInterval);
+            }
+        }
+
+        private static void MQTTConnect(string uname = "", string pwd = "")
+        {
+            string clientId = Guid.NewGuid().ToString();
+
+            if(!string.IsNullOrEmpty(uname) && !string.IsNullOrEmpty(pwd))
+            {
+                try
+                {
+                    client.Connect(clientId, uname, pwd);
+                }
+                catch(Exception)
+                {
+                    Console.WriteLine("Failed to connect to..." + settingsObj.GetSettings().host.ToString());
+                    Thread.Sleep(5000);                    
+                    MQTTConnect(uname, pwd);
+                    return;
+                }                
+            }
+
+            if(client.IsConnected)
+            {                
+                client.Subscribe(new string[] { settingsObj.GetSettings().topicIn.ToString() }, new byte[] { MqttMsgBase.QOS_LEVEL_AT_MOST_ONCE });
+                SendStatusDevice();
+            }
+            else
+            {                
+                try
+                {
+                    client.Connect(clientId);
+                }
+                catch(Exception)
+                {
+                    Console.WriteLine("Failed to connect to..." + settingsObj.GetSettings().host.ToString());
+                    Thread.Sleep(5000);                    
+                    MQTTConnect(uname, pwd);
+                    return;
+                }                
+            }
+
+            if(client.IsConnected)
+            {                
+                client.Subscribe(new string[] { settingsObj.GetSettings().topicIn.ToString() }, new byte[] { MqttMsgBase.QOS_LEVEL_AT_MOST_ONCE });
+                SendStatusDevice();
+            }
+        }
+
+        static void client_MqttConnectionClosed(object sender, EventArgs e)
+        {
+            MQTTConnect(settingsObj.GetSettings().username.ToString(), settingsObj.GetSettings().password.ToString());
+        }
+
+        static void client_MqttSubscribed(object sender, MqttMsgSubscribedEventArgs e)
+        {
+            Console.WriteLine("Subscribing to : " + settingsObj.GetSettings().host.ToString() + " at " + settingsObj.GetSettings().topicIn.ToString() + " as machine " + settingsObj.GetSettings().deviceName.ToString());
+        }
+
+        static void client_MqttMsgPublishReceived(object sender, MqttMsgPublishEventArgs e)
+        {
+            var data = Encoding.UTF8.GetString(e.Message);
+            Console.WriteLine("Topic : " + e.Topic + ", Message : " + data);
+            if(string.IsNullOrEmpty(data))
+            {
+                return;
+            }
+
+            Message message = new Message();
+
+            try
+            {                
+                message = JsonConvert.DeserializeObject<Message>(data);                
+
+                if(message.to.ToString() == "all" || message.to.ToString() == settingsObj.GetSettings().areaName.ToString() || message.to.ToString() == settingsObj.GetSettings().deviceName.ToString())
+                {                
+                    // Execute commands here
+                    switch(message.command)
+                    {
+                        case "shutdown":
+                            PowerManagement power = new PowerManagement();
+                            power.DoOperation("Shutdown", null, null);
+                            break;
+                        case "reboot":
+                            PowerManagement power1 = new PowerManagement();
+                            power1.DoOperation("Reboot", null, null);
+                            break;
+                        case "update":
+                            PowerManagement power2 = new PowerManagement();
+                            power2.DoOperation("Update", null, message.data);
+                            break;
+                        case "updateAgent":
+                            PowerManagement power3 = new PowerManagement();
+                            power3.DoOperation("UpdateAgent", message.dataString, null);
+                            break;
+                        default:
+                            break;
+                    }              
+                }        
+            }
+            catch(Exception)
+            {
+            }
+        }
+    }    
+}

@@ -38,10 +38,10 @@ namespace subscribe.Utility
                     Console.WriteLine(cmd + (string.IsNullOrEmpty(cmd)? "":" ") + arg);
                     break;
                 case "UpdateAgent":
-                    agentPath = Path.GetFullPath(@"..\MMSAgentUpdater\newAgentPath.txt");
+                    agentPath = Path.GetFullPath(@"../MMSAgentUpdater/newAgentPath.txt");
                     File.WriteAllText(agentPath, updateAgentUrl);
-                    updaterPath = Path.GetFullPath(@"..\MMSAgentUpdater\");
-                    updateContentPath = Path.GetFullPath(@"..\MMSAgentUpdater\MMSAgentUpdater.exe");
+                    updaterPath = Path.GetFullPath(@"../MMSAgentUpdater/");
+                    updateContentPath = Path.GetFullPath(@"../MMSAgentUpdater/MMSAgentUpdater.exe");
                     ProcessStartInfo startinfo = new ProcessStartInfo(updateContentPath);
                     startinfo.WorkingDirectory = updaterPath;
                     Process.Start(startinfo);

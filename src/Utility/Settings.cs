@@ -37,7 +37,12 @@ namespace subscribe.Utility
                 topicPrefix = "#",
                 username = "talvaLin",
                 password = "CHANGE_ME",
-                port = 5000
+                port = 5000,
+                deviceName = "UNSET",
+                areaName = "UNSET",
+                topic = "status",
+                topicIn = "commands",
+                statusReportInterval = 5000
             };
             var setJsonString = JsonConvert.SerializeObject(obj);
             byte[] data = new System.Text.UTF8Encoding(true).GetBytes(setJsonString);
@@ -45,7 +50,7 @@ namespace subscribe.Utility
             return obj;
         }
 
-        public object GetSettings()
+        public dynamic GetSettings()
         {
             if (!File.Exists(_path))
             {

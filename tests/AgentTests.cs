@@ -6,8 +6,6 @@ namespace subscribe.Tests
 {
     public class AgentTests
     {
-        const string Subscribed = "Subscribing to : 127.0.0.1 at commands as machine pi1";
-
         [Fact]
         public void FirstStartWritesEverySettingProgramReads()
         {
@@ -35,7 +33,7 @@ namespace subscribe.Tests
         {
             using var broker = new Broker();
             using var agent = new Agent();
-            agent.WaitFor(Subscribed);
+            agent.WaitFor(Agent.Subscribed);
             dynamic status = broker.NextStatus();
             Assert.Equal("pi1", (string)status.from);
             Assert.Equal("server", (string)status.to);
@@ -47,7 +45,7 @@ namespace subscribe.Tests
         {
             using var broker = new Broker(acceptCredentials: false);
             using var agent = new Agent();
-            agent.WaitFor(Subscribed);
+            agent.WaitFor(Agent.Subscribed);
             broker.NextStatus();
         }
 
@@ -58,13 +56,13 @@ namespace subscribe.Tests
             agent.WaitFor("Failed to connect to...127.0.0.1");
             using (var broker = new Broker())
             {
-                agent.WaitFor(Subscribed);
+                agent.WaitFor(Agent.Subscribed);
                 broker.NextStatus();
             }
             agent.WaitFor("Failed to connect to...127.0.0.1", 2);
             using (var broker = new Broker())
             {
-                agent.WaitFor(Subscribed, 2);
+                agent.WaitFor(Agent.Subscribed, 2);
                 broker.NextStatus();
             }
         }

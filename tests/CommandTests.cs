@@ -55,7 +55,7 @@ namespace subscribe.Tests
         static Agent StartOnDevice()
         {
             var agent = new Agent(onDevice: true);
-            agent.WaitFor("Subscribing to : 127.0.0.1 at commands as machine pi1");
+            agent.WaitFor(Agent.Subscribed);
             return agent;
         }
     }

@@ -68,6 +68,7 @@ namespace subscribe.Tests
     // working folder whose settings.json points at the tests' broker; its output is read line by line.
     public sealed class Agent : IDisposable
     {
+        public const string Subscribed = "Subscribing to : 127.0.0.1 at commands as machine pi1";
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../"));
         public readonly string Folder = Directory.CreateTempSubdirectory().FullName;
         readonly List<string> lines = new List<string>();

@@ -13,6 +13,7 @@ namespace subscribe
     {
         static Settings settingsObj = new Settings();
         static MqttClient client = new MqttClient(settingsObj.GetSettings().host.ToString());
+        static int connections = 0;
                                                
         static void Main(string[] args)
         {             
@@ -30,15 +31,17 @@ namespace subscribe
             msg.to = "server";
             msg.command = "client status";
 
-            byte[] Inputbuffer = Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(msg));
+            byte[] Inputbuffer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(msg));
+            int connection = Interlocked.Increment(ref connections);
 
             int statusReportInterval = 5000;            
             if (!string.IsNullOrEmpty(settingsObj.GetSettings().statusReportInterval.ToString()))
             {
-                statusReportInterval = Convert.ToInt16(settingsObj.GetSettings().statusReportInterval.ToString());
+                statusReportInterval = Convert.ToInt32(settingsObj.GetSettings().statusReportInterval.ToString());
             }
             
-            while(client.IsConnected)
+            // Ends when the connection drops, or when a reconnect has started a loop of its own
+            while(client.IsConnected && connection == connections)
             {
                 client.Publish(settingsObj.GetSettings().topic.ToString(), Inputbuffer);
                 Thread.Sleep(statusReportInterval);
@@ -47,6 +50,7 @@ namespace subscribe
 
         private static void MQTTConnect(string uname = "", string pwd = "")
         {
+            retry:
             string clientId = Guid.NewGuid().ToString();
 
             if(!string.IsNullOrEmpty(uname) && !string.IsNullOrEmpty(pwd))
@@ -59,8 +63,7 @@ namespace subscribe
                 {
                     Console.WriteLine("Failed to connect to..." + settingsObj.GetSettings().host.ToString());
                     Thread.Sleep(5000);                    
-                    MQTTConnect(uname, pwd);
-                    return;
+                    goto retry;
                 }                
             }
 
@@ -68,6 +71,7 @@ namespace subscribe
             {                
                 client.Subscribe(new string[] { settingsObj.GetSettings().topicIn.ToString() }, new byte[] { MqttMsgBase.QOS_LEVEL_AT_MOST_ONCE });
                 SendStatusDevice();
+                return;
             }
             else
             {                
@@ -79,8 +83,7 @@ namespace subscribe
                 {
                     Console.WriteLine("Failed to connect to..." + settingsObj.GetSettings().host.ToString());
                     Thread.Sleep(5000);                    
-                    MQTTConnect(uname, pwd);
-                    return;
+                    goto retry;
                 }                
             }
 
@@ -93,7 +96,8 @@ namespace subscribe
 
         static void client_MqttConnectionClosed(object sender, EventArgs e)
         {
-            MQTTConnect(settingsObj.GetSettings().username.ToString(), settingsObj.GetSettings().password.ToString());
+            // Reconnects on a thread of its own: the status loop would block the client's thread that raised the event.
+            new Thread(() => MQTTConnect(settingsObj.GetSettings().username.ToString(), settingsObj.GetSettings().password.ToString())).Start();
         }
 
         static void client_MqttSubscribed(object sender, MqttMsgSubscribedEventArgs e)
@@ -142,8 +146,9 @@ namespace subscribe
                     }              
                 }        
             }
-            catch(Exception)
+            catch(Exception ex)
             {
+                Console.WriteLine(ex.Message);
             }
         }
     }    

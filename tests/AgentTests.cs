@@ -32,10 +32,10 @@ namespace subscribe.Tests
         public void ConnectsWithCredentialsAndReportsStatus()
         {
             using var broker = new Broker();
-            using var agent = new Agent();
-            agent.WaitFor(Agent.Subscribed);
+            using var agent = new Agent(statusReportInterval: 40000, deviceName: "pi1ä");
+            agent.WaitFor(Agent.Subscribed + "ä");
             dynamic status = broker.NextStatus();
-            Assert.Equal("pi1", (string)status.from);
+            Assert.Equal("pi1ä", (string)status.from);
             Assert.Equal("server", (string)status.to);
             Assert.Equal("client status", (string)status.command);
         }
@@ -64,6 +64,9 @@ namespace subscribe.Tests
             {
                 agent.WaitFor(Agent.Subscribed, 2);
                 broker.NextStatus();
+                broker.DropClients();
+                agent.WaitFor(Agent.Subscribed, 3);
+                Assert.InRange(broker.CountStatus(2000), 1, 12);
             }
         }
     }

@@ -51,6 +51,25 @@ namespace subscribe.Tests
             return JsonConvert.DeserializeObject(message);
         }
 
+        // Drops the agent's connection and takes it again at once, as a broker that stays up may.
+        public void DropClients()
+        {
+            foreach (var client in server.GetClientsAsync().Result)
+            {
+                client.DisconnectAsync(new MqttServerClientDisconnectOptions()).Wait();
+            }
+        }
+
+        // How many status messages arrive in the given time.
+        public int CountStatus(int milliseconds)
+        {
+            while (status.TryTake(out _))
+            {
+            }
+            Thread.Sleep(milliseconds);
+            return status.Count;
+        }
+
         public void Send(string payload)
         {
             var message = new MqttApplicationMessageBuilder().WithTopic("commands").WithPayload(payload).Build();
@@ -74,13 +93,13 @@ namespace subscribe.Tests
         readonly List<string> lines = new List<string>();
         readonly Process process;
 
-        public Agent(bool onDevice = false)
+        public Agent(bool onDevice = false, int statusReportInterval = 200, string deviceName = "pi1")
         {
             string workFolder = Directory.CreateDirectory(Path.Combine(Folder, "agent")).FullName;
             File.WriteAllText(Path.Combine(workFolder, "settings.json"), JsonConvert.SerializeObject(new
             {
-                host = "127.0.0.1", username = "agent", password = "secret", deviceName = "pi1", areaName = "lobby",
-                topic = "status", topicIn = "commands", statusReportInterval = 200
+                host = "127.0.0.1", username = "agent", password = "secret", deviceName, areaName = "lobby",
+                topic = "status", topicIn = "commands", statusReportInterval
             }));
             string agent = Path.Combine(AppContext.BaseDirectory, "subscribe.dll");
             var start = onDevice ? new ProcessStartInfo(Path.Combine(Root, "stubs/device/run"), "dotnet " + agent) : new ProcessStartInfo("dotnet", agent);

@@ -3,7 +3,6 @@
 // (MQTT 3.1.1, the broker's port 1883) to the served package MQTTnet.
 using System;
 using System.Buffers;
-using System.Threading;
 using System.Threading.Tasks;
 using MQTTnet;
 using MQTTnet.Formatter;
@@ -33,10 +32,10 @@ namespace uPLibrary.Networking.M2Mqtt
             };
             client.DisconnectedAsync += e =>
             {
-                // A foreground thread: the handler may reconnect and keep the process running after Main returns.
+                // Raised on the client's own thread, only after a live connection drops.
                 if (e.ClientWasConnected)
                 {
-                    new Thread(() => ConnectionClosed?.Invoke(this, EventArgs.Empty)).Start();
+                    ConnectionClosed?.Invoke(this, EventArgs.Empty);
                 }
                 return Task.CompletedTask;
             };

@@ -66,6 +66,7 @@ namespace subscribe.Tests
                 broker.NextStatus();
                 broker.DropClients();
                 agent.WaitFor(Agent.Subscribed, 3);
+                // One status loop is left, sending once each 200 ms.
                 Assert.InRange(broker.CountStatus(2000), 1, 12);
             }
         }

@@ -51,7 +51,7 @@ namespace subscribe.Tests
             return JsonConvert.DeserializeObject(message);
         }
 
-        // Drops the agent's connection and takes it again at once, as a broker that stays up may.
+        // Drops every client while the broker stays up, so that the agent reconnects at once.
         public void DropClients()
         {
             foreach (var client in server.GetClientsAsync().Result)

@@ -40,7 +40,7 @@ namespace subscribe
                 statusReportInterval = Convert.ToInt32(settingsObj.GetSettings().statusReportInterval.ToString());
             }
             
-            // Ends when the connection drops, or when a reconnect has started a loop of its own
+            // Ends when the connection drops, or when a reconnect has started a loop of its own.
             while(client.IsConnected && connection == connections)
             {
                 client.Publish(settingsObj.GetSettings().topic.ToString(), Inputbuffer);

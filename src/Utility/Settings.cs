@@ -61,8 +61,7 @@ namespace subscribe.Utility
                 var fileContent = "";
 
                 fileContent = reader.ReadToEnd();
-                object jsonString = JsonConvert.DeserializeObject(fileContent);
-                return jsonString;
+                return JsonConvert.DeserializeObject(fileContent);
             }
         }
         public static string ToApplicationPath(string fileName)

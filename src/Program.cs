@@ -126,20 +126,16 @@ namespace subscribe
                     switch(message.command)
                     {
                         case "shutdown":
-                            PowerManagement power = new PowerManagement();
-                            power.DoOperation("Shutdown", null, null);
+                            new PowerManagement().DoOperation("Shutdown", null, null);
                             break;
                         case "reboot":
-                            PowerManagement power1 = new PowerManagement();
-                            power1.DoOperation("Reboot", null, null);
+                            new PowerManagement().DoOperation("Reboot", null, null);
                             break;
                         case "update":
-                            PowerManagement power2 = new PowerManagement();
-                            power2.DoOperation("Update", null, message.data);
+                            new PowerManagement().DoOperation("Update", null, message.data);
                             break;
                         case "updateAgent":
-                            PowerManagement power3 = new PowerManagement();
-                            power3.DoOperation("UpdateAgent", message.dataString, null);
+                            new PowerManagement().DoOperation("UpdateAgent", message.dataString, null);
                             break;
                         default:
                             break;

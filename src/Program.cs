@@ -31,7 +31,7 @@ namespace subscribe
             msg.to = "server";
             msg.command = "client status";
 
-            byte[] Inputbuffer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(msg));
+            byte[] statusBuffer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(msg));
             int connection = Interlocked.Increment(ref connections);
 
             int statusReportInterval = 5000;            
@@ -43,7 +43,7 @@ namespace subscribe
             // Ends when the connection drops, or when a reconnect has started a loop of its own.
             while(client.IsConnected && connection == connections)
             {
-                client.Publish(settingsObj.GetSettings().topic.ToString(), Inputbuffer);
+                client.Publish(settingsObj.GetSettings().topic.ToString(), statusBuffer);
                 Thread.Sleep(statusReportInterval);
             }
         }

@@ -14,7 +14,7 @@ namespace subscribe.Utility
             string arg = string.Empty;
             string agentPath = string.Empty;
             string updaterPath = string.Empty;
-            string updateContentPath = string.Empty;
+            string updaterExePath = string.Empty;
             
             bool isWindows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
 
@@ -41,8 +41,8 @@ namespace subscribe.Utility
                     agentPath = Path.GetFullPath(@"../MMSAgentUpdater/newAgentPath.txt");
                     File.WriteAllText(agentPath, updateAgentUrl);
                     updaterPath = Path.GetFullPath(@"../MMSAgentUpdater/");
-                    updateContentPath = Path.GetFullPath(@"../MMSAgentUpdater/MMSAgentUpdater.exe");
-                    ProcessStartInfo startinfo = new ProcessStartInfo(updateContentPath);
+                    updaterExePath = Path.GetFullPath(@"../MMSAgentUpdater/MMSAgentUpdater.exe");
+                    ProcessStartInfo startinfo = new ProcessStartInfo(updaterExePath);
                     startinfo.WorkingDirectory = updaterPath;
                     Process.Start(startinfo);
                     break;
